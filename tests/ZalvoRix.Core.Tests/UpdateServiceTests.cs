@@ -1,6 +1,7 @@
 using System.Net;
 using ZalvoRix.Core.Models;
 using ZalvoRix.Core.Services;
+using ZalvoRix.Core.Util;
 
 namespace ZalvoRix.Core.Tests;
 
@@ -199,6 +200,29 @@ public sealed class UpdateServiceTests
         cache.Set("Data/A.bin", new FileInfo(file), "hash");
         File.AppendAllText(file, "d");
         Assert.Null(cache.TryGet("Data/A.bin", new FileInfo(file)));
+    }
+
+    [Fact]
+    public async Task ShippedSettingsBringAnEmptyFolderToTheStandInServersFiles()
+    {
+        var repo = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(repo, "ZalvoRix.slnx"))) repo = Path.GetDirectoryName(repo)!;
+        var stub = Path.Combine(repo, "stubs", "patch-server");
+        var server = new FakeServer();
+        foreach (var file in Directory.GetFiles(stub, "*", SearchOption.AllDirectories))
+            server.Serve(SafePath.CombineUrl("http://localhost:8080", Path.GetRelativePath(stub, file)), File.ReadAllText(file));
+        var settings = LauncherSettings.Load(Path.Combine(repo, "002_ZalvoRixApp", "launcher.settings.json"));
+        settings.GameDirectory = FakeServer.TempFolder();
+        var updater = new UpdateService(server.Client());
+
+        var config = await updater.LoadConfigAsync(settings, default);
+        var manifest = await updater.LoadManifestAsync(settings, default);
+        var cache = VerificationCache.Load(Path.Combine(settings.GameDirectory, "cache.json"));
+        await updater.ApplyAsync(await updater.BuildPlanAsync(settings, manifest, cache, false, null, default), settings, cache, null, default);
+
+        Assert.NotNull(config.Downloads.ClientName);
+        Assert.NotEmpty(manifest.Files);
+        Assert.True((await updater.BuildPlanAsync(settings, manifest, cache, true, null, default)).IsUpToDate);
     }
 
     private static string Write(string root, string relative, string text)
