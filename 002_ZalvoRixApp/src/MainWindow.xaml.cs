@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Specialized;
-using System.Diagnostics;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -77,10 +76,8 @@ public partial class MainWindow : Window
         // The request is always marked handled, so the browser never opens its own window, even
         // for rejected links.
         e.Handled = true;
-        if (!Uri.TryCreate(e.Uri, UriKind.Absolute, out var uri)) return;
         // Only http and https links go to the shell. Other schemes are dropped.
-        if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps) return;
-        Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+        MainViewModel.OpenLink(e.Uri);
     }
 
     private void KeepNewsNavigationExternal(object? sender, CoreWebView2NavigationStartingEventArgs e)
@@ -94,9 +91,7 @@ public partial class MainWindow : Window
         // Every other navigation is cancelled here and opened in the default browser if it is http
         // or https.
         e.Cancel = true;
-        if (!Uri.TryCreate(e.Uri, UriKind.Absolute, out var uri)) return;
-        if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps) return;
-        Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+        MainViewModel.OpenLink(e.Uri);
     }
 
     private void ScrollLogToEnd(object? sender, NotifyCollectionChangedEventArgs e)

@@ -65,9 +65,15 @@ public sealed class MainViewModel : ObservableObject
     }
 
     /// <summary>Files and bytes done and the speed, for the line under the progress bar.</summary>
-    public string TransferText => Progress is not { Phase: UpdatePhase.Downloading } p ? string.Empty : L10n.T(
-        $"{p.FilesDone}/{p.FilesTotal} files - {p.BytesDone / 1048576d:0.0}/{p.BytesTotal / 1048576d:0.0} MB - {p.BytesPerSecond / 1048576d:0.00} MB/s",
-        $"{p.FilesDone}/{p.FilesTotal} archivos - {p.BytesDone / 1048576d:0.0}/{p.BytesTotal / 1048576d:0.0} MB - {p.BytesPerSecond / 1048576d:0.00} MB/s");
+    public string TransferText
+    {
+        get
+        {
+            if (Progress is not { Phase: UpdatePhase.Downloading } p) return string.Empty;
+            var amounts = $"{p.BytesDone / 1048576d:0.0}/{p.BytesTotal / 1048576d:0.0} MB - {p.BytesPerSecond / 1048576d:0.00} MB/s";
+            return L10n.T($"{p.FilesDone}/{p.FilesTotal} files - {amounts}", $"{p.FilesDone}/{p.FilesTotal} archivos - {amounts}");
+        }
+    }
 
     public ICommand PlayCommand { get; }
     public ICommand VerifyCommand { get; }
@@ -164,9 +170,9 @@ public sealed class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Like the news page's links: only http and https open, in the default browser.
+    /// Used by the link buttons and the news page: only http and https open, in the default browser.
     /// </summary>
-    private static void OpenLink(string? url)
+    internal static void OpenLink(string? url)
     {
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri)) return;
         if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps) return;
