@@ -59,7 +59,9 @@ public partial class MainWindow : Window
 
     private void OnNewsNavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)
     {
-        if (!e.IsSuccess)
+        // A link that KeepNewsNavigationExternal cancelled also ends here as failed; the news page
+        // already shown stays. A cancelled first load still shows the fallback.
+        if (!e.IsSuccess && !(e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled && NewsWebView.Visibility == Visibility.Visible))
         {
             NewsLoading.Visibility = Visibility.Collapsed;
             NewsWebView.Visibility = Visibility.Collapsed;
