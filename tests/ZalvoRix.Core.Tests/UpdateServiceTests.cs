@@ -211,7 +211,7 @@ public sealed class UpdateServiceTests
         var server = new FakeServer();
         foreach (var file in Directory.GetFiles(stub, "*", SearchOption.AllDirectories))
             server.Serve(SafePath.CombineUrl("http://localhost:8080", Path.GetRelativePath(stub, file)), File.ReadAllText(file));
-        var settings = LauncherSettings.Load(Path.Combine(repo, "002_ZalvoRixApp", "launcher.settings.json"));
+        var settings = LauncherSettings.Load(Path.Combine(repo, "src", "ZalvoRix.App", "launcher.settings.json"));
         settings.GameDirectory = FakeServer.TempFolder();
         var updater = new UpdateService(server.Client());
 
